@@ -1,0 +1,4 @@
+namespace AoE3ImpModPatcher.Patching
+{
+    internal record PatchingProgress(double Progress, string Status);
+}
