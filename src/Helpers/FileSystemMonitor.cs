@@ -39,9 +39,6 @@ namespace AoE3ImpModPatcher.Helpers
                     System.IO.Path.GetExtension(fileSystemEventArgs.FullPath) == x))
                 return;
 
-            var beforeDateTime = _lastWatcherDateTime == default
-                ? DateTime.Now
-                : _lastWatcherDateTime;
             _lastWatcherDateTime = DateTime.Now;
 
             if (_watcherTask?.IsCompleted == false)
@@ -51,7 +48,7 @@ namespace AoE3ImpModPatcher.Helpers
             {
                 while (true)
                 {
-                    var diff = _lastWatcherDateTime - beforeDateTime;
+                    var diff = DateTime.Now - _lastWatcherDateTime;
                     if (diff.Ticks <= SomethingHappenedThreshholdTimeSpan.Ticks)
                     {
                         await Task.Delay(SomethingHappenedSleepTimeSpan);
