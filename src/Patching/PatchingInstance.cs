@@ -57,6 +57,7 @@ namespace AoE3ImpModPatcher.Patching
 
             var patcher = new MasterZip(_localBasePath, _client, _webRoot, _apiEndpointName);
             await patcher.PatchFiles(clientPatchIndex, progress);
+            RebuildCache(); // The monitor is off while patching, so it doesn't see the patched files.
         }
 
         public void RebuildCache()
