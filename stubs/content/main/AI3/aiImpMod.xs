@@ -1,0 +1,2 @@
+// Improvement Mod AI: standard difficulty settings.
+include "aiMain.xs";

@@ -1,0 +1,2 @@
+// Improvement Mod AI: the main script.
+void main(void) { }
