@@ -148,7 +148,17 @@ namespace AoE3ImpModPatcher.Patching
                     throw;
                 }
 
-                await Client.DownloadFile(_webRoot + response["filename"], Program.PatcherStartupName);
+                try
+                {
+                    await Client.DownloadFile(_webRoot + response["filename"], Program.PatcherStartupName);
+                }
+                catch (Exception)
+                {
+                    // Put the running patcher back, so that one stays under the startup name.
+                    File.Delete(Program.PatcherStartupName);
+                    File.Move(Program.PatcherBackupName, Program.PatcherStartupName);
+                    throw;
+                }
                 Helpers.Chmod.SetExecutable(Program.PatcherStartupName);
 
                 Process.Start(Program.PatcherStartupName, "update");
