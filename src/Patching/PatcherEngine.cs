@@ -85,7 +85,8 @@ namespace AoE3ImpModPatcher.Patching
             catch (Exception e)
             {
                 ExceptionHappened?.Invoke(e);
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
                 throw;
             }
             finally
