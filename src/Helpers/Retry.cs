@@ -48,5 +48,27 @@ namespace AoE3ImpModPatcher.Helpers
 
             throw new AggregateException(exceptions);
         }
+
+        public static async Task Do(
+            Func<Task> action,
+            TimeSpan retryInterval,
+            int maxAttemptCount = 3)
+        {
+            var exceptions = new List<Exception>();
+
+            for (var attempted = 0; attempted < maxAttemptCount; attempted++)
+                try
+                {
+                    if (attempted > 0) await Task.Delay(retryInterval);
+                    await action();
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    exceptions.Add(ex);
+                }
+
+            throw new AggregateException(exceptions);
+        }
     }
 }

@@ -89,7 +89,7 @@ namespace AoE3ImpModPatcher.Patching.PatchingMethods
 
                     _ = Stopwatch.StartNew();
 
-                    var downloadTask = await Helpers.Retry.Do(async () =>
+                    var downloadTask = Helpers.Retry.Do(async () =>
                     {
                         var req = new HttpRequestMessage(HttpMethod.Get,
                             $"{_webRoot}{_apiEndpointName}/{zipName}");
