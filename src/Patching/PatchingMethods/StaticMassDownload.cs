@@ -54,6 +54,8 @@ namespace AoE3ImpModPatcher.Patching.PatchingMethods
 
                 var sum = Enumerable.Average(new[] { downloadPerc, extractPerc });
                 var eta = displayWatch.Elapsed.TotalSeconds / sum * (100 - sum);
+                if (double.IsNaN(eta) || double.IsInfinity(eta))
+                    return;
 
                 progress.Report(new PatchingProgress(sum,
                     $"Patching... {sum:.##}% (eta {TimeSpan.FromSeconds(eta):g})..."));
