@@ -68,6 +68,7 @@ namespace AoE3ImpModPatcher.Patching.PatchingMethods
                 var zipName = zipNameWithoutExtension + ".zip";
 
                 var localZip = new FileInfo(Path.Combine(_localBasePath, zipName));
+                localZip.Directory?.Create();
                 var buffer = new byte[4096];
 
                 var index2 = index;
