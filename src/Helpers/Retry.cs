@@ -27,26 +27,16 @@ namespace AoE3ImpModPatcher.Helpers
             throw new AggregateException(exceptions);
         }
 
-        public static async Task Do(
+        public static Task Do(
             Action action,
             TimeSpan retryInterval,
             int maxAttemptCount = 3)
         {
-            var exceptions = new List<Exception>();
-
-            for (var attempted = 0; attempted < maxAttemptCount; attempted++)
-                try
-                {
-                    if (attempted > 0) await Task.Delay(retryInterval);
-                    action();
-                    return;
-                }
-                catch (Exception ex)
-                {
-                    exceptions.Add(ex);
-                }
-
-            throw new AggregateException(exceptions);
+            return Do(() =>
+            {
+                action();
+                return Task.CompletedTask;
+            }, retryInterval, maxAttemptCount);
         }
 
         public static async Task Do(
