@@ -33,8 +33,6 @@ internal static class HttpClientExtension
 
     public static async Task<T> GetJson<T>(this HttpClient client, string url)
     {
-        System.Diagnostics.Stopwatch.StartNew().Start();
-
         var data = await client.GetStringAsync(url);
 
         return JavaScriptSerializer.Deserialize<T>(data);

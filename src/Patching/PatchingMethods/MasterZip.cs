@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
@@ -7,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using AoE3ImpModPatcher.Extensions;
-using Stopwatch = System.Diagnostics.Stopwatch;
 
 namespace AoE3ImpModPatcher.Patching.PatchingMethods
 {
@@ -36,8 +34,6 @@ namespace AoE3ImpModPatcher.Patching.PatchingMethods
         private async Task<Stream> DownloadPatchArchive(ClientPatchIndex clientPatchIndex,
             IProgress<PatchingProgress> progress)
         {
-            _ = Stopwatch.StartNew();
-
             var js = new JavaScriptSerializer();
             var body = js.Serialize(clientPatchIndex);
 
@@ -72,7 +68,6 @@ namespace AoE3ImpModPatcher.Patching.PatchingMethods
 
         private async Task ExtractFiles(Stream ms, IProgress<PatchingProgress> progress)
         {
-            _ = Stopwatch.StartNew();
             using var archive = new ZipArchive(ms, ZipArchiveMode.Read);
 
             Progress<ZipArchiveProgress> extractProgress = new Progress<ZipArchiveProgress>();

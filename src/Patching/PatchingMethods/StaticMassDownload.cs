@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using AoE3ImpModPatcher.Extensions;
-using Stopwatch = System.Diagnostics.Stopwatch;
 
 namespace AoE3ImpModPatcher.Patching.PatchingMethods
 {
@@ -89,8 +88,6 @@ namespace AoE3ImpModPatcher.Patching.PatchingMethods
                             buffer.Length,
                             FileOptions.Asynchronous | FileOptions.DeleteOnClose), TimeSpan.FromMilliseconds(100),
                         100);
-
-                    _ = Stopwatch.StartNew();
 
                     var downloadTask = Helpers.Retry.Do(async () =>
                     {
