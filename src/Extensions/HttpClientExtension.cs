@@ -42,8 +42,8 @@ internal static class HttpClientExtension
     {
         stream.SetLength(0);
 
-        using var req = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
-        var response = req.EnsureSuccessStatusCode();
+        using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+        response.EnsureSuccessStatusCode();
 
         var report = new HttpClientRequestProgress { ContentLength = response.Content.Headers.ContentLength ?? 0 };
         using var contentStream = await response.Content.ReadAsStreamAsync();
