@@ -106,8 +106,7 @@ namespace AoE3ImpModPatcher.Patching
         private async Task<PatchIndex> GetPatchingDataAsync()
         {
             var listEndpoint = $"{_webRoot}list/{_apiEndpointName}";
-            var response = await _client.GetJson<PatchIndex>(listEndpoint);
-            return response;
+            return await _client.GetJson<PatchIndex>(listEndpoint);
         }
 
         private void ReportProgress(double progress, string text)

@@ -26,8 +26,7 @@ namespace AoE3ImpModPatcher.Patching.PatchingMethods
 
         public async Task PatchFiles(ClientPatchIndex clientPatchIndex, IProgress<PatchingProgress> progress)
         {
-            var ms = await DownloadPatchArchive(clientPatchIndex, progress);
-            using var _ = ms;
+            using var ms = await DownloadPatchArchive(clientPatchIndex, progress);
             await ExtractFiles(ms, progress);
         }
 
