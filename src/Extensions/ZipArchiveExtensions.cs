@@ -28,12 +28,12 @@ internal static class ZipArchiveExtensions
             extractFile.Directory?.Create(); // This will create directories as necessary
             if (extractFile.Exists)
                 extractFile.IsReadOnly = false;
-            using var fs = entry.Open();
-            using var fs2 = await Retry.Do(() => extractFile.Create(), TimeSpan.FromMilliseconds(100), 100);
+            using var entryStream = entry.Open();
+            using var fileStream = await Retry.Do(() => extractFile.Create(), TimeSpan.FromMilliseconds(100), 100);
 
-            while (await fs.ReadAsync(buffer, 0, buffer.Length) is var read and > 0)
+            while (await entryStream.ReadAsync(buffer, 0, buffer.Length) is var read and > 0)
             {
-                await fs2.WriteAsync(buffer, 0, read);
+                await fileStream.WriteAsync(buffer, 0, read);
                 report.BytesExtracted += read;
                 progress.Report(report);
             }
