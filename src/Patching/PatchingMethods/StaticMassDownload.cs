@@ -70,7 +70,7 @@ namespace AoE3ImpModPatcher.Patching.PatchingMethods
                 localZip.Directory?.Create();
                 var buffer = new byte[4096];
 
-                var index2 = index;
+                var fileIndex = index;
 
                 tasks.Add(Task.Run(async () =>
                 {
@@ -78,7 +78,7 @@ namespace AoE3ImpModPatcher.Patching.PatchingMethods
                         downloadProgress = new Progress<HttpClientExtension.HttpClientRequestProgress>();
                     downloadProgress.ProgressChanged += (_, requestProgress) =>
                     {
-                        amountDownloaded[index2] = requestProgress.Downloaded;
+                        amountDownloaded[fileIndex] = requestProgress.Downloaded;
                         HandleProgressChange();
                     };
 
@@ -100,7 +100,7 @@ namespace AoE3ImpModPatcher.Patching.PatchingMethods
                     Progress<ZipArchiveProgress> extractProgress = new Progress<ZipArchiveProgress>();
                     extractProgress.ProgressChanged += (_, archiveProgress) =>
                     {
-                        amountExtracted[index2] = archiveProgress.BytesExtracted;
+                        amountExtracted[fileIndex] = archiveProgress.BytesExtracted;
                         HandleProgressChange();
                     };
 
