@@ -24,9 +24,9 @@ namespace AoE3ImpModPatcher.Patching
         public Action<Exception> ExceptionHappened;
         public readonly IProgress<PatchingProgress> ProgressChanged = new Progress<PatchingProgress>();
 
-        public PatcherEngine(string location)
+        public PatcherEngine(string webRoot)
         {
-            _webRoot = location;
+            _webRoot = webRoot;
             _updateInformation = Client.GetJson<Dictionary<string, string>>(_webRoot + "update");
             _mainPatchingInstance =
                 new PatchingInstance("main", Application.StartupPath, Client, ProgressChanged, _webRoot,
